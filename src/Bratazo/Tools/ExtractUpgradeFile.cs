@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.IO.Packaging;
+
+namespace Bratazo.Tools
+{
+    interface IExtractUpgradeFileContext
+    {
+        string UploadPath
+        { get; }
+
+        string UpgradeFile
+        { get; }
+
+        void Log(string text);
+    }
+
+    class ExtractUpgradeFile : SequenceItem
+    {
+        private IExtractUpgradeFileContext context;
+
+
+        public ExtractUpgradeFile(IExtractUpgradeFileContext context)
+        {
+            action = "extract upgrade file";
+            error = "failed to extract upgrade file";
+            this.context = context;
+        }
+
+        public override bool Execute()
+        {
+            bool result = false;
+
+            try
+            {
+                DirectoryInfo downloadDirectory = new DirectoryInfo(context.UploadPath);
+                if (!downloadDirectory.Exists)
+                {
+                    downloadDirectory.Create();
+                }
+                foreach (FileInfo file in downloadDirectory.GetFiles())
+                {
+                    file.Delete();
+                }
+                string baseFolder = Path.GetFullPath(context.UploadPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                    + Path.DirectorySeparatorChar;
+                Package package = Package.Open(context.UpgradeFile, FileMode.Open);
+                byte[] buffer = new byte[4096];
+                foreach (System.IO.Packaging.PackagePart packagePart in package.GetParts())
+                {
+                    string targetPath = Path.GetFullPath(context.UploadPath + "\\" + packagePart.Uri.OriginalString.Substring(1));
+                    if (!targetPath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
+                    {
+                        package.Close();
+                        throw new IOException("package part outside upload folder: " + packagePart.Uri.OriginalString);
+                    }
+                    FileStream fileStream = System.IO.File.Open(targetPath,
+                    FileMode.Create);
+                    Stream part = packagePart.GetStream();
+                    int read;
+
+                    while ((read = part.Read(buffer, 0, 4096)) > 0)
+                    {
+                        fileStream.Write(buffer, 0, read);
+                    }
+                    fileStream.Close();
+                }
+                package.Close();
+                result = true;
+                time = EstimatedTime();
+            }
+            catch (Exception e)
+            {
+                context.Log("ExtractUpgradeFile failed");
+                context.Log(e.Message);
+            }
+            return result;
+        }
+    }
+}
