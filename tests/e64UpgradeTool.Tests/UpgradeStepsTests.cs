@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Packaging;
 using System.Threading;
 using Bratazo.Tools;
-using e64UpgradeTool;
 using Stubs;
 using Xunit;
 
