@@ -26,7 +26,7 @@ namespace e64UpgradeTool
         {
             this.InitializeComponent();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
-            dispatcherTimer.Interval = new System.TimeSpan((long)5000);
+            dispatcherTimer.Interval = System.TimeSpan.FromMilliseconds(100);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -119,7 +119,10 @@ namespace e64UpgradeTool
 
                 if (success)
                 {
-                    bitmapImage.StreamSource = Assembly.GetExecutingAssembly().GetManifestResourceStream(".e64UpgradeTools.Bitmap1.bmp");
+                    bitmapImage.BeginInit();
+                    bitmapImage.StreamSource = Assembly.GetExecutingAssembly().GetManifestResourceStream("e64UpgradeTool.Bitmap1.bmp");
+                    bitmapImage.EndInit();
+                    image1.Source = bitmapImage;
                     progressBar1.Value = 0;
                     label1.Content = "";
                 }
@@ -134,8 +137,10 @@ namespace e64UpgradeTool
 
             // first check version and manufacturer only allow supported firmware upgrade
 
+            // each question is taken before its dialog opens: the timer keeps ticking while a dialog is open
             if (context.checkVersion)
             {
+                context.checkVersion = false;
                 System.Windows.MessageBoxResult result;
                 if (!context.versionValid)
                 {
@@ -236,6 +241,7 @@ namespace e64UpgradeTool
             }
             if (context.verifyVersion)
             {
+                context.verifyVersion = false;
                 byte[] my_version = context.Version;
                 System.Windows.MessageBoxResult result;
                 if (!context.versionValid)

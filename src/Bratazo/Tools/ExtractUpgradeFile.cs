@@ -30,6 +30,8 @@ namespace Bratazo.Tools
         public override bool Execute()
         {
             bool result = false;
+            Package package = null;
+            FileStream fileStream = null;
 
             try
             {
@@ -44,7 +46,7 @@ namespace Bratazo.Tools
                 }
                 string baseFolder = Path.GetFullPath(context.UploadPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                     + Path.DirectorySeparatorChar;
-                Package package = Package.Open(context.UpgradeFile, FileMode.Open);
+                package = Package.Open(context.UpgradeFile, FileMode.Open);
                 byte[] buffer = new byte[4096];
                 foreach (System.IO.Packaging.PackagePart packagePart in package.GetParts())
                 {
@@ -54,7 +56,7 @@ namespace Bratazo.Tools
                         package.Close();
                         throw new IOException("package part outside upload folder: " + packagePart.Uri.OriginalString);
                     }
-                    FileStream fileStream = System.IO.File.Open(targetPath,
+                    fileStream = System.IO.File.Open(targetPath,
                     FileMode.Create);
                     Stream part = packagePart.GetStream();
                     int read;
@@ -71,6 +73,14 @@ namespace Bratazo.Tools
             }
             catch (Exception e)
             {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
+                if (package != null)
+                {
+                    package.Close();
+                }
                 context.Log("ExtractUpgradeFile failed");
                 context.Log(e.Message);
             }
