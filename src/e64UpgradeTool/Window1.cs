@@ -94,7 +94,7 @@ namespace e64UpgradeTool
             }
         }
 
-        private void dispatcherTimer_Tick(object send, EventArgs e)
+        private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             string error = null;
 

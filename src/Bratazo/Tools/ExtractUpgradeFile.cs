@@ -35,12 +35,12 @@ namespace Bratazo.Tools
 
             try
             {
-                DirectoryInfo downloadDirectory = new DirectoryInfo(context.UploadPath);
-                if (!downloadDirectory.Exists)
+                DirectoryInfo uploadDirectory = new DirectoryInfo(context.UploadPath);
+                if (!uploadDirectory.Exists)
                 {
-                    downloadDirectory.Create();
+                    uploadDirectory.Create();
                 }
-                foreach (FileInfo file in downloadDirectory.GetFiles())
+                foreach (FileInfo file in uploadDirectory.GetFiles())
                 {
                     file.Delete();
                 }

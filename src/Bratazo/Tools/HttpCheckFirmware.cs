@@ -16,7 +16,7 @@ namespace Bratazo.Tools
 
         void VersionFromString(string version);
 
-        void ManufacturerFromString(string version);
+        void ManufacturerFromString(string manufacturer);
 
         bool CheckVersion();
 
