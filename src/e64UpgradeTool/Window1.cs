@@ -156,7 +156,7 @@ namespace e64UpgradeTool
                     return;
                 }
                 byte[] manufacturer = context.Manufacturer;
-                int manufacturerCode = ((int)manufacturer[0]) << 8 | ((int)manufacturer[1]);
+                int manufacturerCode = manufacturer[0] << 8 | manufacturer[1];
                 version = "[" + my_version[1].ToString() + "] " + my_version[2].ToString() + "." + my_version[3].ToString();
 
                 if (my_version[0] != 0x09 && my_version[0] != 0x0B)

@@ -53,7 +53,7 @@ namespace Bratazo.Tools
                     request.MediaType = "HTTP/1.1";
                     request.ContentType = "text/xml";
                     request.UserAgent = "UpgradeTool";
-                    receiveStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                    receiveStream = request.GetResponse().GetResponseStream();
                     rdr = new StreamReader(receiveStream, Encoding.UTF8);
                     string str = rdr.ReadToEnd();
                     context.VersionFromString(str);
@@ -70,7 +70,7 @@ namespace Bratazo.Tools
                     request.MediaType = "HTTP/1.1";
                     request.ContentType = "text/xml";
                     request.UserAgent = "UpgradeTool";
-                    receiveStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                    receiveStream = request.GetResponse().GetResponseStream();
                     rdr = new StreamReader(receiveStream, Encoding.UTF8);
                     string str = rdr.ReadToEnd();
                     context.ManufacturerFromString(str);

@@ -48,7 +48,7 @@ namespace Bratazo.Tools
                 request.MediaType = "HTTP/1.1";
                 request.ContentType = "text/xml";
                 request.UserAgent = "e64UpgradeTool";
-                receiveStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                receiveStream = request.GetResponse().GetResponseStream();
                 success = true;
             }
             catch (Exception)

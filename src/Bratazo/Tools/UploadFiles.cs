@@ -58,7 +58,7 @@ namespace Bratazo.Tools
                     ftpRequest.UsePassive = true;
                     ftpRequest.UseBinary = true;
                     ftpRequest.KeepAlive = false;
-                    if ((context.Version)[1] < 1)
+                    if (context.Version[1] < 1)
                     {
                         ftpRequest.Credentials = new NetworkCredential("ADMIN", context.Password);
                     }
