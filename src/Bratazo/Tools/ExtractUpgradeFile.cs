@@ -61,7 +61,7 @@ namespace Bratazo.Tools
                     Stream part = packagePart.GetStream();
                     int read;
 
-                    while ((read = part.Read(buffer, 0, 4096)) > 0)
+                    while ((read = part.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         fileStream.Write(buffer, 0, read);
                     }

@@ -66,7 +66,7 @@ namespace Bratazo.Tools
                     ftpRequest.ContentLength = fs.Length;
                     s = ftpRequest.GetRequestStream();
                     Thread.Sleep(3000);
-                    while ((bytesRead = fs.Read(buffer, 0, 1476)) > 0)
+                    while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         s.Write(buffer, 0, bytesRead);
                     }
